@@ -13,8 +13,12 @@ using Xunit;
 
 namespace Kingdee.K3.SCM.Installer.PlugIn.Tests
 {
-    public class InstallerTests
+    public class InstallerTests : IDisposable
     {
+        private const string DeleteAll = @"
+            DELETE FROM T_BAS_SYSPARAMETER; DELETE FROM T_IOS_SETTLERELATIONSET; DELETE FROM T_PUR_MRBFIN;
+            DELETE FROM T_FA_ACCTPOLICY; DELETE FROM T_ORG_ACCOUNTSYSTEM; DELETE FROM T_ORG_ACCTSYSENTRY; DELETE FROM T_ORG_ACCTSYSDETAIL;";
+
         private readonly Context context = new Context();
 
         /// <summary>
@@ -23,13 +27,19 @@ namespace Kingdee.K3.SCM.Installer.PlugIn.Tests
         /// </summary>
         public InstallerTests()
         {
-            DBUtils.Execute(context, @"
-                DELETE FROM T_BAS_SYSPARAMETER; DELETE FROM T_IOS_SETTLERELATIONSET; DELETE FROM T_PUR_MRBFIN;
-                DELETE FROM T_FA_ACCTPOLICY; DELETE FROM T_ORG_ACCOUNTSYSTEM; DELETE FROM T_ORG_ACCTSYSENTRY; DELETE FROM T_ORG_ACCTSYSDETAIL;
+            DBUtils.Execute(context, DeleteAll + @"
                 INSERT INTO T_ORG_ACCOUNTSYSTEM VALUES (2, 'C', 'A', '0'), (1, 'C', 'A', '1');
                 INSERT INTO T_ORG_ACCTSYSENTRY VALUES (20, 2, 100, 1, 8), (10, 1, 100, 1, 7);
                 INSERT INTO T_ORG_ACCTSYSDETAIL VALUES (10, 101);
                 INSERT INTO T_FA_ACCTPOLICY VALUES (8, 9, 9), (7, 3, 4);");
+        }
+
+        /// <summary>
+        /// 不给启动留下测试数据
+        /// </summary>
+        public void Dispose()
+        {
+            DBUtils.Execute(context, DeleteAll);
         }
 
         /// <summary>
