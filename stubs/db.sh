@@ -10,7 +10,10 @@ if [ ! -s "$data/PG_VERSION" ]; then
     if [ ${#as[@]} -gt 0 ]; then chown postgres "$data"; fi
     "${as[@]}" initdb -A trust -U postgres -D "$data" >/dev/null
 fi
-if ! "${as[@]}" pg_ctl status -D "$data" >/dev/null; then
+if ! pg_isready -q -h /tmp; then
+    # a server that no longer answers on its socket (or only left its pid, socket and lock files behind) is stopped first
+    "${as[@]}" pg_ctl stop -m immediate -D "$data" >/dev/null 2>&1 || true
+    rm -f "$data/postmaster.pid" /tmp/.s.PGSQL.5432 /tmp/.s.PGSQL.5432.lock
     "${as[@]}" pg_ctl start -w -D "$data" -l "$data/server.log" -o "-c listen_addresses='' -k /tmp"
 fi
 psql -h /tmp -U postgres -d postgres -tAc "select 1 from pg_database where datname='k3cloud'" | grep -q 1 ||
