@@ -42,8 +42,6 @@ namespace Kingdee.K3.SCM.Installer.PlugIn.IOS
         {
             string returnStr = "";
 
-            Dictionary<long, DynamicObject> userParaDic = new Dictionary<long, DynamicObject>();
-
             IMetaDataService mtdSvr = ServiceHelper.GetService<IMetaDataService>();
 
             FormMetadata metaData = (FormMetadata)mtdSvr.Load(ctx, category, true);
@@ -54,9 +52,7 @@ namespace Kingdee.K3.SCM.Installer.PlugIn.IOS
 
             DcxmlSerializer serializer = new DcxmlSerializer(binder);
 
-            CultureInfo culture = new CultureInfo(2052);
-
-            binder.Culture = culture;
+            binder.Culture = new CultureInfo(2052);
 
             string sql = "select fid, forgid,fparameters from T_BAS_SYSPARAMETER" + " where fparameterobjid=@objId and forgid = 0";
 
