@@ -52,7 +52,6 @@ namespace Kingdee.K3.SCM.Installer.PlugIn.PUR
                     if (localCurrDic != null)
                     {
                         localCurrid = Convert.ToInt64(localCurrDic["FCyForID"]);
-                        Convert.ToInt64(localCurrDic["FRateType"]);
                         var sqlParam = new List<SqlParam>();
                         sqlParam.Add(new SqlParam("@FLOCALCURRID", KDDbType.Int64, localCurrid));
                         sqlParam.Add(new SqlParam("@FID", KDDbType.udt_inttable, item.ToArray()));
@@ -175,7 +174,7 @@ namespace Kingdee.K3.SCM.Installer.PlugIn.PUR
                                        AND T1.FMainOrgID= @FMainOrgID AND T2.FAcctSystemID = @FAccountSystemID ",
             "T_ORG_ACCTSYSENTRY", "T_ORG_ACCOUNTSYSTEM");
 
-            return DBUtils.ExecuteScalar(ctx, strSql.ToString(), (long)0, new SqlParam("@FSubOrgID", KDDbType.Int64, subOrgID)
+            return DBUtils.ExecuteScalar(ctx, strSql.ToString(), 0L, new SqlParam("@FSubOrgID", KDDbType.Int64, subOrgID)
                                                                             , new SqlParam("@FAcctSystemID", KDDbType.Int64, acctSystemID)
                                                                             , new SqlParam("@FMainOrgID", KDDbType.Int64, subOrgID)
                                                                             , new SqlParam("@FAccountSystemID", KDDbType.Int64, acctSystemID));
